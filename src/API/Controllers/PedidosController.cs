@@ -507,7 +507,7 @@ namespace CalsaLor.API.Controllers
 
             var resposta = await _context.RespostasPedidos
                 .OrderByDescending(x => x.Id)
-                .FirstOrDefaultAsync(r => r.PedidoId == pedidoId);
+                .FirstOrDefaultAsync(r => r.PedidoId == pedidoId && r.EmpresaId == empresaId);
 
             var itens = await _context.PedidosItens
                 .Include(i => i.Produto)

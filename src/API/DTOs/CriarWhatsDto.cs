@@ -1,0 +1,8 @@
+namespace CalsaLor.API.DTOs;
+
+public class CriarWhatsDto
+{
+    public int EmpresaId { get; set; }
+    public string Nome { get; set; } = string.Empty;
+    public string WhatsApp { get; set; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+using CalsaLor.API.Enums;
+
+namespace CalsaLor.API.DTOs;
+
+public class EscolherOfertaDto
+{
+    public int RespostaId { get; set; }
+    public FormaRecebimento FormaRecebimento { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace CalsaLor.Services.Payments.PagBank.Contracts.Responses;
+
+public class PagBankPaymentMethodResponse
+{
+    public string? Type { get; set; }
+}
