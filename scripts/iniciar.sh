@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Starts the API on http://127.0.0.1:5080 over the local PostgreSQL database.
+# Starts PostgreSQL, the SMTP server and the stand-ins, then the API on http://127.0.0.1:5080.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/ambiente.sh
-exec dotnet run --project src --urls http://127.0.0.1:5080
+echo "API em http://127.0.0.1:5080"
+dotnet run --project src --urls http://127.0.0.1:5080

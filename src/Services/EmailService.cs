@@ -19,7 +19,10 @@ public class EmailService
     {
         var secao = _configuration.GetSection("Email");
 
-        using var mensagem = new MailMessage(secao["Remetente"]!, para, assunto, corpo);
+        using var mensagem = new MailMessage(secao["Remetente"]!, para, assunto, corpo)
+        {
+            BodyTransferEncoding = System.Net.Mime.TransferEncoding.EightBit
+        };
 
         using var smtp = new SmtpClient(secao["Host"], secao.GetValue<int>("Porta"))
         {

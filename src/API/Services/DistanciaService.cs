@@ -167,7 +167,7 @@ namespace CalsaLor.API.Services
 
             using var request = new HttpRequestMessage(
                 HttpMethod.Post,
-                "https://routes.googleapis.com/directions/v2:computeRoutes"
+                _configuration["GoogleMaps:RoutesUrl"]
             );
 
             request.Headers.Add("X-Goog-Api-Key", apiKey);

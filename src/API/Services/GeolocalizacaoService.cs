@@ -29,7 +29,7 @@ namespace CalsaLor.API.Services
             // Only the address is escaped; the key is appended as it is, and an empty key still
             // sends the request.
             var url =
-                $"https://maps.googleapis.com/maps/api/geocode/json?address={Uri.EscapeDataString(endereco)}&key={apiKey}";
+                $"{_configuration["GoogleMaps:GeocodingUrl"]}?address={Uri.EscapeDataString(endereco)}&key={apiKey}";
 
             var response = await _httpClient.GetAsync(url);
 
