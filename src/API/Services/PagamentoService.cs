@@ -341,7 +341,7 @@ namespace CalsaLor.API.Services
                     var usaFatura = pagamento.JsonRequisicao?.Contains("via fatura hospedada", StringComparison.OrdinalIgnoreCase) == true
                         || pagamento.JsonRequisicao?.Contains("CREDIT_CARD_CHECKOUT", StringComparison.OrdinalIgnoreCase) == true;
 
-                    if (pagamento.Status == PagamentoStatus.Pendente && usaFatura != usaCheckout)
+                    if (pagamento.Status == PagamentoStatus.Pendente && pagamento.JsonRequisicao is not null && usaFatura != usaCheckout)
                     {
                         return new PagamentoResultadoDto { Sucesso = false, Gateway = "ASAAS", FormaPagamento = formaPagamento, Mensagem = "Já existe uma cobrança de cartão ASAAS pendente em outro fluxo. Conclua ou aguarde a expiração antes de trocar o fluxo." };
                     }
