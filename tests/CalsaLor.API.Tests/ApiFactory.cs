@@ -1,6 +1,7 @@
-using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,6 +21,13 @@ public class ApiFactory : WebApplicationFactory<Program>
         builder.ConfigureAppConfiguration((_, configuracao) => configuracao.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:DefaultConnection"] = $"Host=localhost;Port=5432;Database={_banco};Username=calsalor;Password=calsalor"
+        }));
+
+        // The test server has no client address: the one a test sends in X-Forwarded-For is taken.
+        builder.ConfigureTestServices(services => services.Configure<ForwardedHeadersOptions>(options =>
+        {
+            options.KnownIPNetworks.Clear();
+            options.KnownProxies.Clear();
         }));
     }
 
@@ -51,7 +59,8 @@ public static class RespostaJson
 {
     public static async Task<JsonElement> JsonAsync(this HttpResponseMessage resposta)
     {
-        Assert.True(resposta.IsSuccessStatusCode, $"{(int)resposta.StatusCode}: {await resposta.Content.ReadAsStringAsync()}");
-        return await resposta.Content.ReadFromJsonAsync<JsonElement>();
+        var texto = await resposta.Content.ReadAsStringAsync();
+        Assert.True(resposta.IsSuccessStatusCode, $"{(int)resposta.StatusCode}: {texto}");
+        return texto.Length == 0 ? default : JsonDocument.Parse(texto).RootElement.Clone();
     }
 }

@@ -21,6 +21,32 @@ public class ClientesTests(ApiFactory api)
     }
 
     [Fact]
+    public async Task Cadastro_recusa_email_repetido_e_termos_nao_aceitos()
+    {
+        var (_, email) = await _cenario.CadastrarClienteAsync();
+        var repetido = await _cenario.Http.PostAsJsonAsync("api/Clientes/cadastrar", new
+        {
+            nome = "Outra", sobrenome = "Pessoa", cpf = Cenario.CpfValido, whatsApp = "11", email = email.ToUpper(),
+            senha = "x1234567", aceitouTermosUso = true, aceitouPoliticaPrivacidade = true
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, repetido.StatusCode);
+
+        var novoEmail = $"termos.{Guid.NewGuid():N}@exemplo.test";
+        foreach (var (termos, politica) in new[] { (false, true), (true, false) })
+        {
+            var recusado = await _cenario.Http.PostAsJsonAsync("api/Clientes/cadastrar", new
+            {
+                nome = "Rui", sobrenome = "Dias", cpf = Cenario.CpfValido, whatsApp = "11", email = novoEmail,
+                senha = "x1234567", aceitouTermosUso = termos, aceitouPoliticaPrivacidade = politica
+            });
+            Assert.Equal(HttpStatusCode.BadRequest, recusado.StatusCode);
+        }
+
+        var login = await _cenario.Http.PostAsJsonAsync("api/Clientes/login", new { email = novoEmail, senha = "x1234567" });
+        Assert.Equal(HttpStatusCode.Unauthorized, login.StatusCode);
+    }
+
+    [Fact]
     public async Task Login_devolve_token_e_recusa_senha_errada()
     {
         var (id, email) = await _cenario.CadastrarClienteAsync();
@@ -31,5 +57,65 @@ public class ClientesTests(ApiFactory api)
 
         var errada = await _cenario.Http.PostAsJsonAsync("api/Clientes/login", new { email, senha = "outra-senha" });
         Assert.Equal(HttpStatusCode.Unauthorized, errada.StatusCode);
+    }
+
+    [Fact]
+    public async Task Lista_e_detalhe_contam_os_enderecos_do_cliente()
+    {
+        var (id, email) = await _cenario.CadastrarClienteAsync();
+        await _cenario.CadastrarEnderecoAsync(id);
+        await _cenario.CadastrarEnderecoAsync(id, "Rua Oscar Freire");
+
+        var lista = await _cenario.GetJsonAsync("api/Clientes");
+        var cliente = lista.EnumerateArray().Single(x => x.GetProperty("id").GetInt32() == id);
+        Assert.Equal(2, cliente.GetProperty("quantidadeEnderecos").GetInt32());
+        Assert.Equal(email, cliente.GetProperty("email").GetString());
+
+        var detalhe = await _cenario.GetJsonAsync($"api/Clientes/{id}");
+        Assert.Equal("52998224725", detalhe.GetProperty("cpf").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await _cenario.Http.GetAsync("api/Clientes/999999")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Atualizacao_usa_o_nome_sem_apelido_e_troca_a_senha_quando_informada()
+    {
+        var (id, email) = await _cenario.CadastrarClienteAsync();
+
+        await _cenario.PutJsonAsync($"api/Clientes/{id}", new { nome = " Beatriz ", sobrenome = "Souza", apelido = "", whatsApp = "11977776666", novaSenha = "nova-senha" });
+
+        var detalhe = await _cenario.GetJsonAsync($"api/Clientes/{id}");
+        Assert.Equal("Beatriz", detalhe.GetProperty("apelido").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _cenario.Http.PostAsJsonAsync("api/Clientes/login", new { email, senha = Cenario.Senha })).StatusCode);
+        await (await _cenario.Http.PostAsJsonAsync("api/Clientes/login", new { email, senha = "nova-senha" })).JsonAsync();
+
+        await _cenario.PutJsonAsync($"api/Clientes/{id}", new { nome = "Bia", sobrenome = "Souza", apelido = "Bibi", whatsApp = "11977776666" });
+        Assert.Equal("Bibi", (await _cenario.GetJsonAsync($"api/Clientes/{id}")).GetProperty("apelido").GetString());
+        await (await _cenario.Http.PostAsJsonAsync("api/Clientes/login", new { email, senha = "nova-senha" })).JsonAsync();
+    }
+
+    [Fact]
+    public async Task Enderecos_da_tela_do_cliente_mantem_um_principal_e_inativam()
+    {
+        var (id, _) = await _cenario.CadastrarClienteAsync();
+        foreach (var (nome, principal) in new[] { ("Casa", true), ("Trabalho", true) })
+        {
+            await (await _cenario.Http.PostAsJsonAsync("api/Clientes/enderecos", new
+            {
+                clienteId = id, nome, rua = "Rua Augusta", numero = "1", bairro = "Centro", cidade = "São Paulo", estado = "SP",
+                cep = "01304-000", latitude = -23.55m, longitude = -46.65m, principal
+            })).JsonAsync();
+        }
+
+        var enderecos = await _cenario.GetJsonAsync($"api/Clientes/{id}/enderecos");
+        Assert.Equal(new[] { "Trabalho", "Casa" }, enderecos.EnumerateArray().Select(x => x.GetProperty("nome").GetString()));
+        Assert.Single(enderecos.EnumerateArray(), x => x.GetProperty("principal").GetBoolean());
+
+        var casa = enderecos[1].GetProperty("id").GetInt32();
+        await _cenario.PutJsonAsync($"api/Clientes/enderecos/{casa}/principal");
+        enderecos = await _cenario.GetJsonAsync($"api/Clientes/{id}/enderecos");
+        Assert.Equal(casa, enderecos.EnumerateArray().Single(x => x.GetProperty("principal").GetBoolean()).GetProperty("id").GetInt32());
+
+        await _cenario.PutJsonAsync($"api/Clientes/enderecos/{casa}/inativar");
+        Assert.Equal("Trabalho", (await _cenario.GetJsonAsync($"api/Clientes/{id}/enderecos")).EnumerateArray().Single().GetProperty("nome").GetString());
     }
 }
