@@ -32,7 +32,8 @@ public class ApiFactory : WebApplicationFactory<Program>
     }
 
     /// <summary>
-    /// For the rows that no route creates (stores, categories, tips) and for reading what a route stored.
+    /// For the rows that no route creates (stores, categories, tips) and for reading what a route stored;
+    /// what the action adds is saved after it.
     /// </summary>
     public async Task<T> NoBancoAsync<T>(Func<AppDbContext, Task<T>> acao)
     {

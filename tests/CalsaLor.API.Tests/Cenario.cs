@@ -63,7 +63,7 @@ public class Cenario
     /// A store 2.98 km from Rua Augusta on the routes stand-in's street grid.
     /// </summary>
     public Task<Empresa> CriarEmpresaAsync(int? retiradaEntrega = 2, string cidade = "São Paulo") =>
-        Api.NoBancoAsync(async context =>
+        Api.NoBancoAsync(context =>
         {
             var empresa = new Empresa
             {
@@ -83,17 +83,15 @@ public class Cenario
                 Status = EmpresaStatus.Aprovada
             };
             context.Empresas.Add(empresa);
-            await context.SaveChangesAsync();
-            return empresa;
+            return Task.FromResult(empresa);
         });
 
     public Task<CategoriaProduto> CriarCategoriaAsync(int ordem = 1, bool ativo = true) =>
-        Api.NoBancoAsync(async context =>
+        Api.NoBancoAsync(context =>
         {
             var categoria = new CategoriaProduto { Nome = $"Categoria {Guid.NewGuid():N}", Ativo = ativo, Ordem = ordem };
             context.CategoriasProdutos.Add(categoria);
-            await context.SaveChangesAsync();
-            return categoria;
+            return Task.FromResult(categoria);
         });
 
     public async Task<int> CriarProdutoAsync(int? categoriaId = null, string nome = "Cerveja Lata")
