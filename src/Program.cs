@@ -1,5 +1,8 @@
+using System.Text;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
 using CalsaLor.Api.Services;
 using CalsaLor.API.Configurations;
 using CalsaLor.API.Data;
@@ -16,6 +19,15 @@ builder.Services.AddDbContext<AppDbContext>(options =>
     options.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection")));
 
 builder.Services.AddControllers();
+
+// The token that ClientesController gives at sign-up and login, signed with the same key.
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+    .AddJwtBearer(options => options.TokenValidationParameters = new TokenValidationParameters
+    {
+        IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(builder.Configuration["Jwt:Key"]!)),
+        ValidateIssuer = false,
+        ValidateAudience = false
+    });
 
 builder.Services.Configure<PagBankOptions>(builder.Configuration.GetSection("PagBank"));
 builder.Services.Configure<AsaasOptions>(builder.Configuration.GetSection("Asaas"));
@@ -42,6 +54,8 @@ using (var scope = app.Services.CreateScope())
 
 app.UseForwardedHeaders();
 app.UseStaticFiles();
+app.UseAuthentication();
+app.UseAuthorization();
 app.MapControllers();
 
 app.Run();

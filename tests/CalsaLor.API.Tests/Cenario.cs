@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CalsaLor.API.Entities;
@@ -47,10 +48,24 @@ public class Cenario
         cep = "01304-000"
     };
 
+    /// <summary>
+    /// The new customer's token goes with every later request, as the app sends its own.
+    /// </summary>
     public async Task<(int Id, string Email)> CadastrarClienteAsync()
     {
         var json = await (await Http.PostAsJsonAsync("api/Clientes/cadastrar", NovoCliente())).JsonAsync();
+        Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", json.GetProperty("token").GetString());
         return (json.GetProperty("clienteId").GetInt32(), json.GetProperty("email").GetString()!);
+    }
+
+    /// <summary>
+    /// A client that carries another new customer's token.
+    /// </summary>
+    public async Task<HttpClient> OutroClienteAsync()
+    {
+        var outro = new Cenario(Api);
+        await outro.CadastrarClienteAsync();
+        return outro.Http;
     }
 
     public async Task<int> CadastrarEnderecoAsync(int clienteId, string rua = "Rua Augusta", string cidade = "São Paulo")

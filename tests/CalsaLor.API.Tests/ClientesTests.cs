@@ -74,6 +74,11 @@ public class ClientesTests(ApiFactory api)
         var detalhe = await _cenario.GetJsonAsync($"api/Clientes/{id}");
         Assert.Equal("52998224725", detalhe.GetProperty("cpf").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await _cenario.Http.GetAsync("api/Clientes/999999")).StatusCode);
+
+        var anonimo = _cenario.Api.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonimo.GetAsync("api/Clientes")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonimo.GetAsync($"api/Clientes/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await _cenario.OutroClienteAsync()).GetAsync($"api/Clientes/{id}")).StatusCode);
     }
 
     [Fact]
@@ -90,6 +95,10 @@ public class ClientesTests(ApiFactory api)
 
         await _cenario.PutJsonAsync($"api/Clientes/{id}", new { nome = "Bia", sobrenome = "Souza", apelido = "Bibi", whatsApp = "11977776666" });
         Assert.Equal("Bibi", (await _cenario.GetJsonAsync($"api/Clientes/{id}")).GetProperty("apelido").GetString());
+
+        var alheia = new { nome = "Outra", sobrenome = "Pessoa", whatsApp = "11", novaSenha = "senha-tomada" };
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await _cenario.OutroClienteAsync()).PutAsJsonAsync($"api/Clientes/{id}", alheia)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _cenario.Api.CreateClient().PutAsJsonAsync($"api/Clientes/{id}", alheia)).StatusCode);
         await (await _cenario.Http.PostAsJsonAsync("api/Clientes/login", new { email, senha = "nova-senha" })).JsonAsync();
     }
 
@@ -111,6 +120,13 @@ public class ClientesTests(ApiFactory api)
         Assert.Single(enderecos.EnumerateArray(), x => x.GetProperty("principal").GetBoolean());
 
         var casa = enderecos[1].GetProperty("id").GetInt32();
+        var outro = await _cenario.OutroClienteAsync();
+        Assert.Equal(HttpStatusCode.Forbidden, (await outro.GetAsync($"api/Clientes/{id}/enderecos")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await outro.PostAsJsonAsync("api/Clientes/enderecos", new { clienteId = id, nome = "Outra", principal = true })).StatusCode);
+        foreach (var acao in new[] { "principal", "inativar" })
+            Assert.Equal(HttpStatusCode.Forbidden, (await outro.PutAsync($"api/Clientes/enderecos/{casa}/{acao}", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _cenario.Api.CreateClient().GetAsync($"api/Clientes/{id}/enderecos")).StatusCode);
+
         await _cenario.PutJsonAsync($"api/Clientes/enderecos/{casa}/principal");
         enderecos = await _cenario.GetJsonAsync($"api/Clientes/{id}/enderecos");
         Assert.Equal(casa, enderecos.EnumerateArray().Single(x => x.GetProperty("principal").GetBoolean()).GetProperty("id").GetInt32());

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 
 namespace CalsaLor.API.Tests;
 
@@ -28,6 +31,13 @@ public class EnderecosClientesTests(ApiFactory api)
         Assert.False(lista[1].GetProperty("principal").GetBoolean());
 
         var id = desconhecida.GetProperty("id").GetInt32();
+        var outro = await _cenario.OutroClienteAsync();
+        Assert.Equal(HttpStatusCode.Forbidden, (await outro.GetAsync($"api/EnderecosClientes/cliente/{clienteId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await outro.PostAsJsonAsync("api/EnderecosClientes", Cenario.NovoEndereco(clienteId))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await outro.PutAsJsonAsync($"api/EnderecosClientes/{id}", Cenario.NovoEndereco(clienteId))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await outro.DeleteAsync($"api/EnderecosClientes/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _cenario.Api.CreateClient().GetAsync($"api/EnderecosClientes/cliente/{clienteId}")).StatusCode);
+
         await _cenario.PutJsonAsync($"api/EnderecosClientes/{id}", new
         {
             nome = "Trabalho", rua = "Avenida Paulista", numero = "1000", bairro = "Bela Vista", cidade = "São Paulo", estado = "SP", cep = "01310-100", principal = true
@@ -65,5 +75,11 @@ public class EnderecosClientesTests(ApiFactory api)
         Assert.Equal(0, await _cenario.Api.NoBancoAsync(context => context.DistanciasEnderecosEmpresas.CountAsync(x => x.EnderecoClienteId == pedido.EnderecoClienteId)));
 
         Assert.Equal(2.13m, (await _cenario.GetJsonAsync(rota)).GetProperty("distanciaKm").GetDecimal());
+
+        await using var rotasForaDoAr = _cenario.Api.WithWebHostBuilder(builder => builder.ConfigureAppConfiguration((_, configuracao) =>
+            configuracao.AddInMemoryCollection(new Dictionary<string, string?> { ["GoogleMaps:RoutesUrl"] = "http://127.0.0.1:9/" })));
+        var outraEmpresa = await _cenario.CriarEmpresaAsync();
+        var estimativa = await (await rotasForaDoAr.CreateClient().GetAsync($"api/Pedidos/resposta/{pedido.Id}/{outraEmpresa.Id}")).JsonAsync();
+        Assert.True(estimativa.GetProperty("distanciaKm").GetDecimal() > 0);
     }
 }

@@ -49,6 +49,11 @@ public class PagamentosTests(ApiFactory api)
         Assert.Equal("image/png", qrCode.Content.Headers.ContentType!.MediaType);
         Assert.Equal(AssinaturaPng, (await qrCode.Content.ReadAsByteArrayAsync())[..4]);
         Assert.Equal("Pendente", await StatusPagamentoAsync(respostaId));
+
+        var novoPix = await _cenario.IniciarPagamentoAsync(new { respostaPedidoId = respostaId, formaPagamento = 1 });
+        using var stubs = new HttpClient();
+        Assert.Equal(await stubs.GetByteArrayAsync(novoPix.GetProperty("pixQrCodePng").GetString()),
+            await _cenario.Http.GetByteArrayAsync($"api/Pagamentos/qrcode/{respostaId}"));
     }
 
     [Fact]
@@ -89,6 +94,9 @@ public class PagamentosTests(ApiFactory api)
         var recusa = await _cenario.IniciarPagamentoAsync(Cartao(respostaId, encryptedCard: null));
         Recusado(recusa, "NAO AUTORIZADA");
         Assert.Equal(7, recusa.GetProperty("status").GetInt32());
+
+        await _cenario.IniciarPagamentoAsync(new { respostaPedidoId = respostaId, formaPagamento = 1 });
+        Assert.Equal("Pendente", await StatusPagamentoAsync(respostaId));
     }
 
     [Fact]
@@ -125,6 +133,12 @@ public class PagamentosTests(ApiFactory api)
         var cobranca = await _cenario.IniciarPagamentoAsync(CartaoAsaas(direto), "203.0.113.7");
         Assert.True(cobranca.GetProperty("sucesso").GetBoolean(), cobranca.GetProperty("mensagem").GetString());
         Assert.Equal("Pendente", await StatusPagamentoAsync(direto));
+
+        await _cenario.MarcarRecebidaNoAsaasAsync(cobranca.GetProperty("gatewayOrderId").GetString()!);
+        Assert.Equal("Pago", await StatusPagamentoAsync(direto));
+        Recusado(await _cenario.IniciarPagamentoAsync(CartaoAsaas(direto), "203.0.113.7"), "já foi confirmado");
+        Recusado(await _cenario.IniciarPagamentoAsync(new { respostaPedidoId = direto, formaPagamento = 1 }), "já foi confirmado");
+        Assert.Equal("Pago", await StatusPagamentoAsync(direto));
     }
 
     [Fact]

@@ -1,9 +1,11 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using CalsaLor.API.Data;
 using CalsaLor.API.DTOs;
 using CalsaLor.API.Entities;
+using CalsaLor.API.Helpers;
 using CalsaLor.API.Services;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -13,6 +15,7 @@ using CalsaLor.Services;
 namespace CalsaLor.API.Controllers
 {
     [ApiController]
+    [Authorize]
     [Route("api/[controller]")]
     public class ClientesController : ControllerBase
     {
@@ -30,6 +33,7 @@ namespace CalsaLor.API.Controllers
         // ==========================================
         // CADASTRAR CLIENTE
         // ==========================================
+        [AllowAnonymous]
         [HttpPost("cadastrar")]
         public async Task<IActionResult> Cadastrar(ClienteCadastroDto dto)
         {
@@ -160,6 +164,7 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
         // ==========================================
         // LOGIN
         // ==========================================
+        [AllowAnonymous]
         [HttpPost("login")]
         public async Task<IActionResult> Login(ClienteLoginDto dto)
         {
@@ -230,6 +235,9 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
             if (cliente == null)
                 return NotFound();
 
+            if (!User.EhOCliente(id))
+                return Forbid();
+
             var dto = new ClienteDetalheDto
             {
                 Id = cliente.Id,
@@ -257,6 +265,9 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
 
             if (!clienteExiste)
                 return NotFound();
+
+            if (!User.EhOCliente(id))
+                return Forbid();
 
             var enderecos = await _context.EnderecosClientes
                 .Where(x => x.ClienteId == id && x.Ativo)
@@ -292,6 +303,9 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
             if (cliente == null)
                 return NotFound();
 
+            if (!User.EhOCliente(id))
+                return Forbid();
+
             cliente.Nome = dto.Nome.Trim();
             cliente.Sobrenome = dto.Sobrenome.Trim();
             cliente.Apelido = string.IsNullOrWhiteSpace(dto.Apelido)
@@ -323,6 +337,9 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
 
             if (cliente == null)
                 return NotFound("Cliente não encontrado.");
+
+            if (!User.EhOCliente(cliente.Id))
+                return Forbid();
 
             // Se for principal, desmarca os outros
             if (dto.Principal)
@@ -379,6 +396,9 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
             if (endereco == null)
                 return NotFound("Endereço não encontrado.");
 
+            if (!User.EhOCliente(endereco.ClienteId))
+                return Forbid();
+
             // Remove principal dos outros
             var outros = await _context.EnderecosClientes
                 .Where(x => x.ClienteId == endereco.ClienteId)
@@ -411,6 +431,9 @@ Data.........: {DateTime.Now:dd/MM/yyyy HH:mm:ss}"
 
             if (endereco == null)
                 return NotFound("Endereço não encontrado.");
+
+            if (!User.EhOCliente(endereco.ClienteId))
+                return Forbid();
 
             endereco.Ativo = false;
 

@@ -1,13 +1,16 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using CalsaLor.API.Data;
 using CalsaLor.API.DTOs;
 using CalsaLor.API.Entities;
+using CalsaLor.API.Helpers;
 using CalsaLor.API.Services;
 
 namespace CalsaLor.API.Controllers;
 
 [ApiController]
+[Authorize]
 [Route("api/[controller]")]
 public class EnderecosClientesController : ControllerBase
 {
@@ -34,6 +37,11 @@ public class EnderecosClientesController : ControllerBase
         if (!clienteExiste)
         {
             return NotFound("Cliente não encontrado.");
+        }
+
+        if (!User.EhOCliente(dto.ClienteId))
+        {
+            return Forbid();
         }
 
         var possuiEndereco = await _context.EnderecosClientes
@@ -113,6 +121,11 @@ public class EnderecosClientesController : ControllerBase
             return NotFound("Cliente não encontrado.");
         }
 
+        if (!User.EhOCliente(clienteId))
+        {
+            return Forbid();
+        }
+
         var enderecos = await _context.EnderecosClientes
             .Where(x => x.ClienteId == clienteId && x.Ativo)
             .OrderByDescending(x => x.Principal)
@@ -146,6 +159,11 @@ public class EnderecosClientesController : ControllerBase
         if (endereco == null)
         {
             return NotFound("Endereço não encontrado.");
+        }
+
+        if (!User.EhOCliente(endereco.ClienteId))
+        {
+            return Forbid();
         }
 
         var enderecoMudou =
@@ -216,6 +234,11 @@ public class EnderecosClientesController : ControllerBase
         if (endereco == null)
         {
             return NotFound("Endereço não encontrado.");
+        }
+
+        if (!User.EhOCliente(endereco.ClienteId))
+        {
+            return Forbid();
         }
 
         var enderecosCliente = await _context.EnderecosClientes

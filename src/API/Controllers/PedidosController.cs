@@ -25,6 +25,8 @@ namespace CalsaLor.API.Controllers
         [HttpPost]
         public async Task<IActionResult> CriarPedido(PedidoCadastroDto dto)
         {
+            await using var transacao = await _context.Database.BeginTransactionAsync();
+
             var pedido = new Pedido
             {
                 ClienteId = dto.ClienteId,
@@ -50,6 +52,7 @@ namespace CalsaLor.API.Controllers
             }
 
             await _context.SaveChangesAsync();
+            await transacao.CommitAsync();
 
             return Ok(new
             {
@@ -191,6 +194,11 @@ namespace CalsaLor.API.Controllers
                 return NotFound("Resposta não encontrada.");
             }
 
+            if (respostaEscolhida.Pedido.Status is not (PedidoStatus.Aberto or PedidoStatus.AguardandoPagamento))
+            {
+                return BadRequest("Este pedido não aceita mais a escolha de uma oferta.");
+            }
+
             respostaEscolhida.Status = RespostaPedidoStatus.Escolhida;
             respostaEscolhida.Pedido.Status = PedidoStatus.EmSeparacao;
             respostaEscolhida.Pedido.EmpresaEscolhidaId = respostaEscolhida.EmpresaId;
@@ -219,6 +227,11 @@ namespace CalsaLor.API.Controllers
             if (respostaEscolhida == null)
             {
                 return NotFound("Resposta não encontrada.");
+            }
+
+            if (respostaEscolhida.Pedido.Status is not (PedidoStatus.Aberto or PedidoStatus.AguardandoPagamento))
+            {
+                return BadRequest("Este pedido não aceita mais a escolha de uma oferta.");
             }
 
             var retiradaEntrega = respostaEscolhida.Empresa.RetiradaEntrega;
@@ -272,6 +285,11 @@ namespace CalsaLor.API.Controllers
             if (pedido == null)
             {
                 return NotFound("Pedido não encontrado.");
+            }
+
+            if (pedido.Status is PedidoStatus.SaiuParaEntrega or PedidoStatus.Finalizado or PedidoStatus.Cancelado or PedidoStatus.Expirado)
+            {
+                return Conflict("O pagamento deste pedido não pode mais ser confirmado.");
             }
 
             pedido.Status = PedidoStatus.EmSeparacao;

@@ -176,7 +176,17 @@ namespace CalsaLor.API.Services
             request.Headers.Add("X-Goog-FieldMask", "routes.distanceMeters");
             request.Content = JsonContent.Create(body);
 
-            var response = await _httpClient.SendAsync(request);
+            HttpResponseMessage response;
+
+            // An unreachable or timed-out routing service also leads to the local estimate.
+            try
+            {
+                response = await _httpClient.SendAsync(request);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                return null;
+            }
 
             if (!response.IsSuccessStatusCode)
                 return null;

@@ -307,6 +307,12 @@ namespace CalsaLor.API.Services
                     return new PagamentoResultadoDto { Sucesso = false, Gateway = "ASAAS", FormaPagamento = formaPagamento, Mensagem = "Complete o endereço, e-mail e telefone do cadastro antes de pagar com cartão." };
                 }
 
+                var jaFoiPago = await _context.Pagamentos.AnyAsync(x => x.RespostaPedidoId == resposta.Id && x.Status == PagamentoStatus.Pago);
+                if (jaFoiPago)
+                {
+                    return new PagamentoResultadoDto { Sucesso = false, Gateway = "ASAAS", FormaPagamento = formaPagamento, Status = PagamentoStatus.Pago, Mensagem = "O pagamento deste pedido já foi confirmado." };
+                }
+
                 var temCobrancaPendente = await _context.Pagamentos.AnyAsync(x => x.RespostaPedidoId == resposta.Id && x.Gateway == "ASAAS" && x.FormaPagamento != formaPagamento && x.Status == PagamentoStatus.Pendente);
                 if (temCobrancaPendente)
                 {
@@ -408,10 +414,12 @@ namespace CalsaLor.API.Services
                 pagamento.PixQrCodeBase64 = result.EncodedImage;
                 pagamento.PixExpiraEm = result.ExpirationDate;
                 pagamento.JsonRequisicao = "ASAAS PIX; cliente identificado por referência externa; dados sensíveis não armazenados.";
+                using var charge = JsonDocument.Parse(result.ChargeJson);
+                using var pix = JsonDocument.Parse(result.PixJson);
                 pagamento.JsonResposta = JsonSerializer.Serialize(new
                 {
-                    charge = JsonDocument.Parse(result.ChargeJson).RootElement.Clone(),
-                    pix = JsonDocument.Parse(result.PixJson).RootElement.Clone()
+                    charge = charge.RootElement,
+                    pix = pix.RootElement
                 });
                 await _context.SaveChangesAsync();
 
@@ -457,6 +465,7 @@ namespace CalsaLor.API.Services
                 return null;
 
             var pagamento = await _context.Pagamentos
+                .OrderByDescending(x => x.Id)
                 .FirstOrDefaultAsync(x => x.RespostaPedidoId == respostaPedidoId);
 
             if (pagamento == null || string.IsNullOrWhiteSpace(pagamento.PixQrCodePng))
@@ -476,7 +485,7 @@ namespace CalsaLor.API.Services
 
         public async Task<PagamentoStatusDto> ConsultarStatusAsync(int respostaPedidoId)
         {
-            var pagamento = await _context.Pagamentos.FirstOrDefaultAsync(x => x.RespostaPedidoId == respostaPedidoId);
+            var pagamento = await _context.Pagamentos.OrderByDescending(x => x.Id).FirstOrDefaultAsync(x => x.RespostaPedidoId == respostaPedidoId);
 
             if (pagamento == null)
             {
