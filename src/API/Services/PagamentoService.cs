@@ -320,7 +320,7 @@ namespace CalsaLor.API.Services
                 }
 
                 pagamento = await _context.Pagamentos
-                    .Where(x => x.RespostaPedidoId == resposta.Id && x.Gateway == "ASAAS" && x.FormaPagamento == formaPagamento && (x.Status == PagamentoStatus.Pendente || x.Status == PagamentoStatus.Pago))
+                    .Where(x => x.RespostaPedidoId == resposta.Id && x.Gateway == "ASAAS" && x.FormaPagamento == formaPagamento && x.Status == PagamentoStatus.Pendente)
                     .OrderByDescending(x => x.CriadoEm)
                     .FirstOrDefaultAsync();
 
