@@ -82,7 +82,7 @@ namespace CalsaLor.API.Controllers
                 .Select(x => (int?)x.CodigoDoBanco)
                 .SingleOrDefaultAsync();
 
-            if (codigoDoBanco is not 290 and not 461)
+            if (codigoDoBanco is not (int)BancoTipo.PagBank and not (int)BancoTipo.ASAAS)
             {
                 return BadRequest("Configure um banco ativo válido em Meus Bancos antes de responder ao pedido.");
             }

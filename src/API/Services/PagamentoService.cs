@@ -44,7 +44,7 @@ namespace CalsaLor.API.Services
                 if (resposta == null)
                     throw new Exception("Resposta do pedido não encontrada.");
 
-                if (resposta.CodigoDoBanco is not (290 or 461))
+                if (resposta.CodigoDoBanco is not ((int)BancoTipo.PagBank or (int)BancoTipo.ASAAS))
                 {
                     return new PagamentoResultadoDto
                     {
@@ -61,13 +61,13 @@ namespace CalsaLor.API.Services
                     return new PagamentoResultadoDto
                     {
                         Sucesso = false,
-                        Gateway = resposta.CodigoDoBanco == 461 ? "ASAAS" : "PagBank",
+                        Gateway = resposta.CodigoDoBanco == (int)BancoTipo.ASAAS ? "ASAAS" : "PagBank",
                         FormaPagamento = formaPagamento,
                         Mensagem = splitError
                     };
                 }
 
-                if (resposta.CodigoDoBanco == 461)
+                if (resposta.CodigoDoBanco == (int)BancoTipo.ASAAS)
                 {
                     return await CriarPagamentoAsaasAsync(resposta, formaPagamento, cardHolderName, cardHolderTaxId, asaasCardNumber, asaasCardExpiryMonth, asaasCardExpiryYear, asaasCardCcv, remoteIp, split);
                 }
@@ -461,7 +461,7 @@ namespace CalsaLor.API.Services
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == respostaPedidoId);
 
-            if (resposta == null || resposta.CodigoDoBanco != 290)
+            if (resposta == null || resposta.CodigoDoBanco != (int)BancoTipo.PagBank)
                 return null;
 
             var pagamento = await _context.Pagamentos
@@ -555,7 +555,7 @@ namespace CalsaLor.API.Services
             if (resposta == null)
                 return null;
 
-            if (resposta.CodigoDoBanco != 290)
+            if (resposta.CodigoDoBanco != (int)BancoTipo.PagBank)
                 return null;
 
             var pedido = resposta.Pedido;
@@ -586,14 +586,14 @@ namespace CalsaLor.API.Services
         {
             return _context.RespostasPedidos
                 .AsNoTracking()
-                .AnyAsync(x => x.Id == respostaPedidoId && x.CodigoDoBanco == 290);
+                .AnyAsync(x => x.Id == respostaPedidoId && x.CodigoDoBanco == (int)BancoTipo.PagBank);
         }
 
         public Task<bool> PagamentoOrderUsaPagBankAsync(string orderId)
         {
             return _context.Pagamentos
                 .AsNoTracking()
-                .AnyAsync(x => x.GatewayOrderId == orderId && x.RespostaPedido.CodigoDoBanco == 290);
+                .AnyAsync(x => x.GatewayOrderId == orderId && x.RespostaPedido.CodigoDoBanco == (int)BancoTipo.PagBank);
         }
 
         private async Task<(PaymentSplitConfiguration? split, string? error)> ObterConfiguracaoSplitAsync(RespostaPedido resposta)
@@ -648,7 +648,7 @@ namespace CalsaLor.API.Services
                 );
             }
 
-            if (resposta.CodigoDoBanco == 290)
+            if (resposta.CodigoDoBanco == (int)BancoTipo.PagBank)
             {
                 var primaryAccountId = _pagBankOptions.PrimaryAccountId?.Trim();
 
@@ -685,7 +685,7 @@ namespace CalsaLor.API.Services
                     );
                 }
 
-                if (resposta.CodigoDoBanco == 290 && participacao.ValorFixo >= resposta.ValorTotal)
+                if (resposta.CodigoDoBanco == (int)BancoTipo.PagBank && participacao.ValorFixo >= resposta.ValorTotal)
                 {
                     return (
                         null,
@@ -703,7 +703,7 @@ namespace CalsaLor.API.Services
                     );
                 }
 
-                if (resposta.CodigoDoBanco == 290 && participacao.ValorPercentual >= 100)
+                if (resposta.CodigoDoBanco == (int)BancoTipo.PagBank && participacao.ValorPercentual >= 100)
                 {
                     return (
                         null,
