@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using CalsaLor.API.Data;
 using CalsaLor.API.Entities;
 using CalsaLor.API.DTOs;
+using CalsaLor.API.Enums;
 
 namespace CalsaLor.API.Controllers;
 
@@ -28,13 +29,13 @@ public class DashboardController : ControllerBase
         var respondidos = await _context.RespostasPedidos
             .CountAsync(x => x.EmpresaId == empresaId);
 
-        // 3. Quantas propostas ela ganhou (Status = 2 no banco de dados)
+        // 3. Quantas propostas ela ganhou
         var ganhos = await _context.RespostasPedidos
-            .CountAsync(x => x.EmpresaId == empresaId && (int)x.Status == 2); 
+            .CountAsync(x => x.EmpresaId == empresaId && x.Status == RespostaPedidoStatus.Escolhida); 
 
-        // 4. Faturamento Real (Soma do valor total das propostas com status Ganha)
+        // 4. Faturamento Real (Soma do valor total das propostas com status Escolhida)
         var faturamento = await _context.RespostasPedidos
-            .Where(x => x.EmpresaId == empresaId && (int)x.Status == 2)
+            .Where(x => x.EmpresaId == empresaId && x.Status == RespostaPedidoStatus.Escolhida)
             .SumAsync(x => x.ValorTotal) ?? 0.0m;
 
         var empresa = await _context.Empresas
