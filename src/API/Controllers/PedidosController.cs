@@ -608,9 +608,9 @@ namespace CalsaLor.API.Controllers
                 return NotFound("Endereço do cliente não encontrado.");
             }
 
-            var ddistanciaKm = await _distanciaService.ObterOuCalcularAsync(endereco.Id, empresa.Id);
+            var distanciaCalculada = await _distanciaService.ObterOuCalcularAsync(endereco.Id, empresa.Id);
 
-            var distanciaKm = ddistanciaKm ?? 0;
+            var distanciaKm = distanciaCalculada ?? 0;
 
             var prazoSugeridoMinutos = Math.Max(5, (int)Math.Ceiling((double)distanciaKm * 3));
 
@@ -681,7 +681,7 @@ namespace CalsaLor.API.Controllers
                     .CountAsync(x => x.PedidoId == pedido.Id);
 
                 var respostaEscolhida = await _context.RespostasPedidos
-                    .Where(x => x.PedidoId == pedido.Id && x.Status == CalsaLor.API.Enums.RespostaPedidoStatus.Escolhida)
+                    .Where(x => x.PedidoId == pedido.Id && x.Status == RespostaPedidoStatus.Escolhida)
                     .Select(x => new
                     {
                         x.Id,
@@ -802,9 +802,7 @@ namespace CalsaLor.API.Controllers
         [HttpPut("{pedidoId}/cancelar")]
 public async Task<IActionResult> CancelarPedido(int pedidoId)
 {
-    var resultado = await CancelarPedidoInterno(pedidoId);
-
-    return resultado;
+    return await CancelarPedidoInterno(pedidoId);
 }
 
 [HttpPut("cancelar-por-resposta/{respostaPedidoId}")]
@@ -818,9 +816,7 @@ public async Task<IActionResult> CancelarPedidoPorResposta(int respostaPedidoId)
         return NotFound("Resposta do pedido não encontrada.");
     }
 
-    var resultado = await CancelarPedidoInterno(resposta.PedidoId);
-
-    return resultado;
+    return await CancelarPedidoInterno(resposta.PedidoId);
 
 }
 
@@ -834,17 +830,17 @@ public async Task<IActionResult> CancelarPedidoPorResposta(int respostaPedidoId)
         return NotFound("Pedido não encontrado.");
     }
 
-    if (pedido.Status == Enums.PedidoStatus.Cancelado)
+    if (pedido.Status == PedidoStatus.Cancelado)
     {
         return BadRequest("O pedido já está cancelado.");
     }
 
-    if (pedido.Status == Enums.PedidoStatus.Expirado)
+    if (pedido.Status == PedidoStatus.Expirado)
     {
         return BadRequest("O pedido já está expirado.");
     }
 
-    if (pedido.Status == Enums.PedidoStatus.Finalizado)
+    if (pedido.Status == PedidoStatus.Finalizado)
     {
         return BadRequest("O pedido já está finalizado.");
     }
@@ -892,7 +888,7 @@ public async Task<IActionResult> ObterDetalhesPedidoClienteCompleto(int pedidoId
     var resposta = await _context.RespostasPedidos
         .Include(x => x.Itens)
             .ThenInclude(x => x.Produto)
-        .FirstOrDefaultAsync(x => x.PedidoId == pedido.Id && x.Status == Enums.RespostaPedidoStatus.Escolhida);
+        .FirstOrDefaultAsync(x => x.PedidoId == pedido.Id && x.Status == RespostaPedidoStatus.Escolhida);
 
     Pagamento? pagamento = null;
 
