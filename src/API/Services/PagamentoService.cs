@@ -140,18 +140,18 @@ namespace CalsaLor.API.Services
                     cardHolderTaxId,
                     split);
 
-                var requestJson = System.Text.Json.JsonSerializer.Serialize(
+                var requestJson = JsonSerializer.Serialize(
                     order,
-                    new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                    new JsonSerializerOptions { WriteIndented = true });
 
                 pagamento.JsonRequisicao = PagBankApiClient.SanitizarDadosSensiveisCartao(requestJson);
 
                 await _context.SaveChangesAsync();
 
                 Console.WriteLine("===== JSON ENVIADO AO PAGBANK =====");
-                Console.WriteLine(PagBankApiClient.SanitizarDadosSensiveisCartao(System.Text.Json.JsonSerializer.Serialize(
+                Console.WriteLine(PagBankApiClient.SanitizarDadosSensiveisCartao(JsonSerializer.Serialize(
                     order,
-                    new System.Text.Json.JsonSerializerOptions { WriteIndented = true })));
+                    new JsonSerializerOptions { WriteIndented = true })));
                 Console.WriteLine("==================================");
 
                 var response = await _pagBankOrderService.CriarOrderAsync(order);
@@ -178,9 +178,9 @@ namespace CalsaLor.API.Services
                         if (status == "DECLINED")
                         {
                             pagamento.Status = PagamentoStatus.Erro;
-                            pagamento.JsonResposta = System.Text.Json.JsonSerializer.Serialize(
+                            pagamento.JsonResposta = JsonSerializer.Serialize(
                                 response,
-                                new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                                new JsonSerializerOptions { WriteIndented = true });
                             await _context.SaveChangesAsync();
 
                             var motivo = charge.PaymentResponse?.Message;
@@ -229,7 +229,7 @@ namespace CalsaLor.API.Services
                     x.Rel.Equals("PAY", StringComparison.OrdinalIgnoreCase));
 
                 pagamento.CheckoutUrl = checkoutLink?.Href;
-                pagamento.JsonResposta = System.Text.Json.JsonSerializer.Serialize(response);
+                pagamento.JsonResposta = JsonSerializer.Serialize(response);
 
                 await _context.SaveChangesAsync();
 
@@ -474,8 +474,7 @@ namespace CalsaLor.API.Services
             try
             {
                 using var http = new HttpClient();
-                var bytes = await http.GetByteArrayAsync(pagamento.PixQrCodePng);
-                return bytes;
+                return await http.GetByteArrayAsync(pagamento.PixQrCodePng);
             }
             catch
             {
@@ -519,9 +518,9 @@ namespace CalsaLor.API.Services
 
                     if (pagamento.Status == PagamentoStatus.Pago)
                     {
-                        var pedido = await _context.RespostasPedidos.Include(x => x.Pedido).FirstAsync(x => x.Id == respostaPedidoId);
-                        if (pedido.Pedido.Status != PedidoStatus.Finalizado)
-                            pedido.Pedido.Status = PedidoStatus.EmSeparacao;
+                        var resposta = await _context.RespostasPedidos.Include(x => x.Pedido).FirstAsync(x => x.Id == respostaPedidoId);
+                        if (resposta.Pedido.Status != PedidoStatus.Finalizado)
+                            resposta.Pedido.Status = PedidoStatus.EmSeparacao;
                     }
 
                     await _context.SaveChangesAsync();
