@@ -106,7 +106,7 @@ namespace CalsaLor.API.Services
 
             // The estimate is cached exactly like a routing result, so later calls keep returning
             // it until a coordinate changes or the row is invalidated.
-            var nova2 = new DistanciaEnderecoEmpresa
+            var estimativa = new DistanciaEnderecoEmpresa
             {
                 EnderecoClienteId = enderecoClienteId,
                 EmpresaId = empresaId,
@@ -118,7 +118,7 @@ namespace CalsaLor.API.Services
                 CalculadoEm = DateTime.Now
             };
 
-            _context.DistanciasEnderecosEmpresas.Add(nova2);
+            _context.DistanciasEnderecosEmpresas.Add(estimativa);
             await _context.SaveChangesAsync();
 
             return distanciaFallback;

@@ -50,8 +50,8 @@ namespace CalsaLor.API.Services
                 return null;
 
             return (
-                Convert.ToDecimal(result.geometry.location.lat),
-                Convert.ToDecimal(result.geometry.location.lng)
+                result.geometry.location.lat,
+                result.geometry.location.lng
             );
         }
 
@@ -73,8 +73,7 @@ namespace CalsaLor.API.Services
         private class Location
         {
             /// <summary>
-            /// Declared as decimal so the JSON numbers are read straight into decimal, and the
-            /// conversion below changes nothing.
+            /// Declared as decimal so the JSON numbers are read straight into decimal.
             /// </summary>
             public decimal lat { get; set; }
             public decimal lng { get; set; }
