@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using CalsaLor.API.Data;
+using CalsaLor.API.DTOs;
 
 namespace CalsaLor.Controllers;
 
@@ -7,9 +9,9 @@ namespace CalsaLor.Controllers;
 [Route("api/[controller]")]
 public class CategoriasProdutosController : ControllerBase
 {
-    private readonly CalsaLor.API.Data.AppDbContext _context;
+    private readonly AppDbContext _context;
 
-    public CategoriasProdutosController(CalsaLor.API.Data.AppDbContext context)
+    public CategoriasProdutosController(AppDbContext context)
     {
         _context = context;
     }
@@ -20,7 +22,7 @@ public class CategoriasProdutosController : ControllerBase
         var result = await _context.CategoriasProdutos
             .Where(x => x.Ativo)
             .OrderBy(x => x.Ordem)
-            .Select(x => new CalsaLor.API.DTOs.CategoriaProdutoDto
+            .Select(x => new CategoriaProdutoDto
             {
                 Id = x.Id,
                 Nome = x.Nome,

@@ -1,5 +1,9 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using CalsaLor.API.Data;
+using CalsaLor.API.DTOs;
+using CalsaLor.API.Entities;
+using CalsaLor.API.Enums;
 
 namespace CalsaLor.Controllers;
 
@@ -7,20 +11,20 @@ namespace CalsaLor.Controllers;
 [Route("api/[controller]")]
 public class EmpresasBancosController : ControllerBase
 {
-    private readonly CalsaLor.API.Data.AppDbContext _context;
+    private readonly AppDbContext _context;
 
-    public EmpresasBancosController(CalsaLor.API.Data.AppDbContext context)
+    public EmpresasBancosController(AppDbContext context)
     {
         _context = context;
     }
 
     [HttpGet("empresa/{codigoDaEmpresa:int}")]
-    public async Task<ActionResult<List<CalsaLor.API.DTOs.EmpresaBancoDto>>> ObterPorEmpresa(int codigoDaEmpresa)
+    public async Task<ActionResult<List<EmpresaBancoDto>>> ObterPorEmpresa(int codigoDaEmpresa)
     {
         var result = await _context.EmpresasBancos
             .Where(x => x.CodigoDaEmpresa == codigoDaEmpresa)
             .OrderBy(x => x.Codigo)
-            .Select(x => new CalsaLor.API.DTOs.EmpresaBancoDto
+            .Select(x => new EmpresaBancoDto
             {
                 Codigo = x.Codigo,
                 CodigoDaEmpresa = x.CodigoDaEmpresa,
@@ -37,10 +41,10 @@ public class EmpresasBancosController : ControllerBase
     }
 
     [HttpPost]
-    public async Task<ActionResult<CalsaLor.API.DTOs.EmpresaBancoDto>> Criar(CalsaLor.API.DTOs.EmpresaBancoDto dto)
+    public async Task<ActionResult<EmpresaBancoDto>> Criar(EmpresaBancoDto dto)
     {
-        if (dto.CodigoDoBanco != (int)CalsaLor.API.Enums.BancoTipo.PagBank &&
-            dto.CodigoDoBanco != (int)CalsaLor.API.Enums.BancoTipo.ASAAS)
+        if (dto.CodigoDoBanco != (int)BancoTipo.PagBank &&
+            dto.CodigoDoBanco != (int)BancoTipo.ASAAS)
         {
             return BadRequest("Banco inválido. As opções disponíveis são PagBank (290) e ASAAS (461).");
         }
@@ -52,7 +56,7 @@ public class EmpresasBancosController : ControllerBase
             return BadRequest("Empresa não encontrada.");
         }
 
-        var banco = new CalsaLor.API.Entities.EmpresaBanco
+        var banco = new EmpresaBanco
         {
             CodigoDaEmpresa = dto.CodigoDaEmpresa,
             CodigoDoBanco = dto.CodigoDoBanco,
@@ -86,10 +90,10 @@ public class EmpresasBancosController : ControllerBase
     }
 
     [HttpPut("{codigo:int}/empresa/{codigoDaEmpresa:int}")]
-    public async Task<IActionResult> Atualizar(int codigo, int codigoDaEmpresa, CalsaLor.API.DTOs.EmpresaBancoDto dto)
+    public async Task<IActionResult> Atualizar(int codigo, int codigoDaEmpresa, EmpresaBancoDto dto)
     {
-        if (dto.CodigoDoBanco != (int)CalsaLor.API.Enums.BancoTipo.PagBank &&
-            dto.CodigoDoBanco != (int)CalsaLor.API.Enums.BancoTipo.ASAAS)
+        if (dto.CodigoDoBanco != (int)BancoTipo.PagBank &&
+            dto.CodigoDoBanco != (int)BancoTipo.ASAAS)
         {
             return BadRequest("Banco inválido. As opções disponíveis são PagBank (290) e ASAAS (461).");
         }
