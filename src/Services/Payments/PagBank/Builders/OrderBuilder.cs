@@ -2,6 +2,7 @@ using Microsoft.Extensions.Options;
 using CalsaLor.API.Configurations;
 using CalsaLor.API.Entities;
 using CalsaLor.API.Enums;
+using CalsaLor.API.Services;
 
 namespace CalsaLor.Services.Payments.PagBank.Builders;
 
@@ -41,7 +42,7 @@ public class OrderBuilder
             {
                 name = $"{cliente.Nome} {cliente.Sobrenome}".Trim(),
                 email = cliente.Email,
-                tax_id = new string(cliente.CPF.Where(char.IsDigit).ToArray()),
+                tax_id = CpfValidator.Normalize(cliente.CPF),
                 phones = telefone.Length > 2
                     ? new[] { new { country = "55", area = telefone[..2], number = telefone[2..], type = "MOBILE" } }
                     : null
@@ -87,7 +88,7 @@ public class OrderBuilder
                             holder = new
                             {
                                 name = cardHolderName,
-                                tax_id = new string((cardHolderTaxId ?? string.Empty).Where(char.IsDigit).ToArray())
+                                tax_id = CpfValidator.Normalize(cardHolderTaxId)
                             },
                             store = false
                         },
